@@ -42,7 +42,7 @@ namespace TDownloadManager
         }
 
         public void SettaEseguiInRiavvio(bool setta)
-        {   UtiDownload.SettaEseguiInRiavvio(false, Path.GetFileName(Settaggi.LinkDownload));
+        {   UtiDownload.SettaEseguiInRiavvio(setta, Path.GetFileName(Settaggi.LinkDownload));
         }
 
         public bool IsStartingVisible()
