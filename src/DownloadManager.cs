@@ -154,7 +154,7 @@ namespace TDownloadManager
 						PrecSize += PrecTarget;
 					}
 					PrecTarget = e.Target;
-					int percentuale = Convert.ToInt32((100L * (e.Processed + PrecSize)) / TotSize);
+					int percentuale = Convert.ToInt32((100L * (e.Processed + PrecSize)) / Math.Max(TotSize, 1));
 					// Fine Hack
 					updater.Invoke(MessageZip, percentuale);
 				};
@@ -163,8 +163,10 @@ namespace TDownloadManager
 				};
 
 
-				FileInfo fi = new FileInfo(Settaggi.FileDaScaricare);
-				TotSize = fi.Length;
+				TotSize = 0;
+				using (ZipFile zip = new ZipFile(Settaggi.FileDaScaricare))
+					foreach (ZipEntry voce in zip)
+						TotSize += voce.Size;
 				PrecFile = "";
 				PrecSize = 0;
 
@@ -175,7 +177,8 @@ namespace TDownloadManager
 				{Message = "Unzipping files", InBaloon = true });
 			}
 			catch (Exception ex)
-			{	return (new RetControllo(TipoRetControllo.Blocca)
+			{	FastZipAttuale = null;
+				return (new RetControllo(TipoRetControllo.Blocca)
 				{	Message = "Error unzipping " + ex.Message });
 			}
 

@@ -54,7 +54,7 @@ namespace TDownloadManager
 		private void Aggiorna(string messaggio, int percentuale)
 		{	if (messaggio != null)
 				Messaggio.Text = messaggio;
-			Barra.Value = Math.Max(0, Math.Min(100, percentuale));
+			Barra.Value = percentuale;
 		}
 
 		private void Controlla(object sender, EventArgs e)

@@ -90,10 +90,10 @@ public class DownloadManagerTest : IDisposable
 		File.WriteAllBytes(Path.Combine(sorgente, "attesa"), Contenuto);
 		new FastZip().CreateZip(Settaggi.FileDaScaricare, sorgente, false, null);
 		Assert.Equal(StatoDownload.ZipDownloaded, Manager.GetStato());
-		int aggiornamenti = 0;
-		Assert.Equal(TipoRetControllo.Continua, Manager.FastZipUnpack((messaggio, percentuale) => aggiornamenti++).Tipo);
+		int percento = 0;
+		Assert.Equal(TipoRetControllo.Continua, Manager.FastZipUnpack((messaggio, percentuale) => percento = percentuale).Tipo);
 		Assert.Equal(Contenuto, File.ReadAllBytes(Settaggi.ExeDaLanciare));
-		Assert.True(aggiornamenti > 0);
+		Assert.Equal(100, percento);
 		Assert.Equal(StatoDownload.Completed, Manager.GetStato());
 
 		File.WriteAllText(Settaggi.FileDaScaricare, "non e' uno zip");
