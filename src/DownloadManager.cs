@@ -121,15 +121,14 @@ namespace TDownloadManager
 
 				long read = ScavengerDownloadAttivo.BytesRead;
                 double speedkbps = ScavengerDownloadAttivo.SpeedKBpSec;
-                float Percentuale = (size == 0) ? 0 : ((float)read / (float)size) * 100;
-				TimeSpan estimatedTime = TimeSpan.FromMinutes(speedkbps == 0 ? 0 : ((sizeData - read / 1024.0) / (float)speedkbps / 60));
-				RetControllo rc = new RetControllo(TipoRetControllo.Continua)
+                float Percentuale = (size == 0) ? 0 : ((float)read / size) * 100;
+				TimeSpan estimatedTime = TimeSpan.FromMinutes(speedkbps == 0 ? 0 : ((sizeData - read / 1024.0) / speedkbps / 60));
+				return (new RetControllo(TipoRetControllo.Continua)
 				{	Message = string.Format("{0} MB / {1:F2}  Time remaining {2:hh\\hmm\\mss}  Speed {3:F2} KB/sec",
 						Math.Round(((double)read / 1024 / 1024), 2),
 						sizeData / 1024.0, estimatedTime, speedkbps),
 					InBaloon = false,
-                    Percentuale = Convert.ToInt32(Percentuale) };
-                return (rc);
+                    Percentuale = Convert.ToInt32(Percentuale) });
             }
             return (new RetControllo(TipoRetControllo.Continua));
         }
