@@ -87,7 +87,7 @@ namespace TDownloadManager
 				Settaggi.FolderDownload.Create();
 			
 			ScavengerDownloadAttivo = new ScavengerDownload(new Uri(Settaggi.LinkDownload),
-					Path.Combine(Settaggi.FileDaScaricare + ".tpartial"));
+					Settaggi.FileDaScaricare + ".tpartial");
             ScavengerDownloadAttivo.Resume();
 			return (new RetControllo(TipoRetControllo.Continua)
 			{	Message = "Begin downloading...", InBaloon = true });
